@@ -14,12 +14,12 @@ namespace Compass.Tests;
 
 /// <summary>
 /// Plays BepInEx and the game for a test: creates the plug-in, a server network and a map whose player
-/// marker is a 2x2 sprite cut from a 4x4 atlas, with a red bottom row and a white top row.
+/// marker is a 2x2 sprite cut from a 4x4 atlas, with a red bottom row and a blue top row.
 /// </summary>
 internal sealed class Host : IDisposable
 {
     internal static readonly Color32 red = new Color32(200, 40, 40, 255);
-    internal static readonly Color32 white = new Color32(255, 255, 255, 255);
+    internal static readonly Color32 blue = new Color32(40, 120, 200, 255);
     private readonly TextWriter console = Console.Out;
     internal readonly StringWriter log = new StringWriter();
     internal readonly GameObject modObject = new GameObject("BepInEx_Manager");
@@ -46,7 +46,7 @@ internal sealed class Host : IDisposable
     {
         Texture2D atlas = new Texture2D(4, 4, TextureFormat.RGBA32, false);
         Color32[] pixels = new Color32[16];
-        for (int i = 0; i < pixels.Length; ++i) pixels[i] = i / 4 == 1 ? arrow : white;
+        for (int i = 0; i < pixels.Length; ++i) pixels[i] = i / 4 == 1 ? arrow : blue;
         atlas.SetPixels32(pixels);
         return Sprite.Create(atlas, new Rect(1, 1, 2, 2), new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect, default);
     }

@@ -52,11 +52,11 @@ public class PlayerColorSyncTests
         host.Frame();
         host.Join("Steam_1", "Steam_2");
         host.Leave("Steam_1");
-        host.Join("Steam_3");
-        Assert.Equal(color30, host.ColorOf("Steam_3"));
-        host.Leave("Steam_2");
-        host.Join("Steam_4", "Steam_5", "Steam_6");
-        Assert.Equal(new Color32?[] { color01, color02, color30 }, new[] { "Steam_4", "Steam_5", "Steam_6" }.Select(host.ColorOf));
+        // Steam_3 takes the slot after the last pick, not the freed one; Steam_4 wraps around to it; then
+        // every slot is taken and the next ones are reused in order, again wrapping after Color 30.
+        host.Join("Steam_3", "Steam_4", "Steam_5", "Steam_6", "Steam_7");
+        Assert.Equal(new Color32?[] { color30, color01, color02, color30, color01 },
+            new[] { "Steam_3", "Steam_4", "Steam_5", "Steam_6", "Steam_7" }.Select(host.ColorOf));
     }
 
     [Fact]

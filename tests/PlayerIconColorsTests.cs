@@ -13,7 +13,7 @@ public class PlayerIconColorsTests
         host.Frame();
         Assert.True(PlayerIconColors.TryGetIcon(host.minimap.m_playerPins[0], out Sprite icon));
         // Red excess 160 is the strongest, so Color 01 (204, 100, 100) is added in full less the excess.
-        Assert.Equal(new[] { new Color32(244, 140, 140, 255), new Color32(244, 140, 140, 255), Host.white, Host.white }, icon.texture.GetPixels32());
+        Assert.Equal(new[] { new Color32(244, 140, 140, 255), new Color32(244, 140, 140, 255), Host.blue, Host.blue }, icon.texture.GetPixels32());
     }
 
     [Fact]
@@ -32,7 +32,7 @@ public class PlayerIconColorsTests
     public void MarkerWithoutRedFailsOnceAndPinsKeepTheMarker()
     {
         using Host host = new Host();
-        Sprite marker = Host.Marker(Host.white);
+        Sprite marker = Host.Marker(Host.blue);
         host.minimap.m_publicPosition = null;
         host.minimap.m_icons[0].m_icon = marker;
         host.Join("Steam_1");
