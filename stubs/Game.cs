@@ -41,7 +41,7 @@ public class ZNet : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Player }
+    public enum PinType { Player }
 
     public class SpriteData
     {
