@@ -73,7 +73,7 @@ namespace ConditionalConfigSync
         public void AssignLocalValueIfChanged(T value)
         {
             if (!configSync.IsSourceOfTruth) LocalValue = value;
-            else if (!EqualityComparer<T>.Default.Equals(Value, value)) SetActive(LocalValue = value);
+            else SetActive(LocalValue = value);
         }
 
         internal override void SetActive(object value)
