@@ -309,7 +309,7 @@ internal static class PlayerIconColors
 
     private static Color32[] ReadAtlasRegion(Texture2D atlas, int left, int bottom, int width, int height)
     {
-        RenderTexture previousTemporary = RenderTexture.active;
+        RenderTexture previousActive = RenderTexture.active;
         bool previousSRGBWrite = GL.sRGBWrite;
         RenderTexture temporary = null;
         Texture2D result = null;
@@ -336,7 +336,7 @@ internal static class PlayerIconColors
         {
             // The active render target and sRGB state are global, so they are restored even when
             // the read throws.
-            RenderTexture.active = previousTemporary;
+            RenderTexture.active = previousActive;
             GL.sRGBWrite = previousSRGBWrite;
             if (temporary) RenderTexture.ReleaseTemporary(temporary);
             if (result) Object.Destroy(result);
