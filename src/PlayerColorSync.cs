@@ -38,7 +38,7 @@ namespace Compass
 		private static readonly System.Random random = new System.Random();
 		private static ConfigEntry<bool> enabled;
 		private static ConfigEntry<bool> randomAssignment;
-		private static ConditionalConfigSync.CustomSyncedValue<Dictionary<string, Color>> syncedColors;
+		private static CustomSyncedValue<Dictionary<string, Color>> syncedColors;
 		private static int nextSlot;
 		private static bool paletteDirty = true;
 
@@ -102,7 +102,7 @@ namespace Compass
 				colorEntries[i].SettingChanged += new EventHandler(OnConfigChanged);
 			}
 
-			syncedColors = new ConditionalConfigSync.CustomSyncedValue<Dictionary<string, Color>>(
+			syncedColors = new CustomSyncedValue<Dictionary<string, Color>>(
 				configSync, configSection, new Dictionary<string, Color>(StringComparer.Ordinal));
 			syncedColors.ValueChanged += new Action(OnColorsChanged);
 			configSync.SourceOfTruthChanged += new Action<bool>(OnSourceOfTruthChanged);
