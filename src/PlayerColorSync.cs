@@ -91,22 +91,22 @@ namespace Compass
 		{
 			enabled = boolConfig(configSection, "Enabled", true, "Use a different color for each player's compass icon. Install Compass on the server and clients to share the same colors. Map icons are not changed.");
 			randomAssignment = boolConfig(configSection, "Random assignment", false, "Choose a random unused color when a player connects. When disabled, use palette order. When all colors are in use, reuse them in palette order.");
-			enabled.SettingChanged += new EventHandler(OnConfigChanged);
-			randomAssignment.SettingChanged += new EventHandler(OnConfigChanged);
+			enabled.SettingChanged += OnConfigChanged;
+			randomAssignment.SettingChanged += OnConfigChanged;
 			for (int i = 0; i < colorCount; i++)
 			{
 				// Slots past the default list start with zero alpha, so they are unused until
 				// configured.
 				Color defaultColor = i < defaultColors.Length ? defaultColors[i] : Color.clear;
 				colorEntries[i] = colorConfig(configSection, "Color " + (i + 1).ToString("00"), defaultColor, "Player icon color. Set alpha to 0 to leave this slot unused. Other alpha values keep the original icon transparency. Duplicate RGB colors use one slot.");
-				colorEntries[i].SettingChanged += new EventHandler(OnConfigChanged);
+				colorEntries[i].SettingChanged += OnConfigChanged;
 			}
 
 			syncedColors = new CustomSyncedValue<Dictionary<string, Color>>(
 				configSync, configSection, new Dictionary<string, Color>(StringComparer.Ordinal));
-			syncedColors.ValueChanged += new Action(OnColorsChanged);
-			configSync.SourceOfTruthChanged += new Action<bool>(OnSourceOfTruthChanged);
-			configSync.ServerConnectionReset += new Action(ResetSession);
+			syncedColors.ValueChanged += OnColorsChanged;
+			configSync.SourceOfTruthChanged += OnSourceOfTruthChanged;
+			configSync.ServerConnectionReset += ResetSession;
 			RefreshPalette();
 		}
 
@@ -345,12 +345,12 @@ namespace Compass
 
 		internal static void Shutdown()
 		{
-			if (syncedColors != null) syncedColors.ValueChanged -= new Action(OnColorsChanged);
-			configSync.SourceOfTruthChanged -= new Action<bool>(OnSourceOfTruthChanged);
-			configSync.ServerConnectionReset -= new Action(ResetSession);
-			enabled.SettingChanged -= new EventHandler(OnConfigChanged);
-			randomAssignment.SettingChanged -= new EventHandler(OnConfigChanged);
-			foreach (ConfigEntry<Color> color in colorEntries) color.SettingChanged -= new EventHandler(OnConfigChanged);
+			if (syncedColors != null) syncedColors.ValueChanged -= OnColorsChanged;
+			configSync.SourceOfTruthChanged -= OnSourceOfTruthChanged;
+			configSync.ServerConnectionReset -= ResetSession;
+			enabled.SettingChanged -= OnConfigChanged;
+			randomAssignment.SettingChanged -= OnConfigChanged;
+			foreach (ConfigEntry<Color> color in colorEntries) color.SettingChanged -= OnConfigChanged;
 			ResetSession();
 		}
 	}
