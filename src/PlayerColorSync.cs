@@ -270,8 +270,7 @@ namespace Compass
 			if (left == null || left.Count != right.Count) return false;
 			foreach (KeyValuePair<string, Color> assignment in right)
 			{
-				Color value;
-				if (!left.TryGetValue(assignment.Key, out value) || !value.Equals(assignment.Value)) return false;
+				if (!left.TryGetValue(assignment.Key, out Color value) || !value.Equals(assignment.Value)) return false;
 			}
 			return true;
 		}
